@@ -14,7 +14,7 @@ namespace PraxisCameraWindows;
 public partial class MainWindow : Window
 {
     private const string VirtualHost = "praxis-camera.local";
-    private const string ApiBaseUrl = "https://camera-portal.example";
+    private static readonly string ApiBaseUrl = UpdateService.PortalUrl;
     private readonly NotifyIcon _trayIcon;
     private SteamIdentity? _steamIdentity;
     private bool _exitRequested;

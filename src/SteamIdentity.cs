@@ -1,0 +1,3 @@
+namespace PraxisCameraWindows;
+
+public sealed record SteamIdentity(string SteamId64, string? PersonaName);
