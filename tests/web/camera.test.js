@@ -39,7 +39,7 @@ before(async () => {
   portal = spawn('node', [path.join(root, 'stubs', 'portal', 'server.js'), '--port', '0', '--sessions', 'KNOWN1', '--output', output]);
   apiBaseUrl = await new Promise(resolve => portal.stdout.once('data', data => resolve(/http\S+/.exec(String(data))[0])));
   browser = await chromium.launch({
-    executablePath: process.env.CHROMIUM || '/usr/bin/chromium',
+    executablePath: '/usr/bin/chromium',
     args: ['--no-sandbox', '--use-fake-ui-for-media-stream', '--use-fake-device-for-media-stream=device-count=2',
       '--disable-background-networking', '--disable-component-update', '--disable-sync']
   });
