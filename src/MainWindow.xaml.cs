@@ -5,9 +5,8 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 
 namespace PraxisCameraWindows;
 
@@ -24,14 +23,14 @@ public partial class MainWindow : Window
     private string _lastSessionCode = "";
     private string _lastCameraDeviceId = "";
     private string _lastQuality = "720p30";
-    private readonly System.Windows.Threading.DispatcherTimer _steamAccountTimer;
+    private readonly DispatcherTimer _steamAccountTimer;
     private readonly CancellationTokenSource _controlStop = new();
     private readonly IReadOnlyList<CameraControlRequest> _startupRequests;
     private bool _remoteStartPending;
     private string _statusMessage = "Initializing camera engine...";
     private readonly bool _startInTray;
-    private readonly System.Windows.Threading.DispatcherTimer _updateTimer;
-    private readonly System.Windows.Forms.ToolStripMenuItem _updateMenuItem = new() { Visible = false };
+    private readonly DispatcherTimer _updateTimer;
+    private readonly ToolStripMenuItem _updateMenuItem = new() { Visible = false };
     private bool _updateCheckRunning;
     private PreparedUpdate? _pendingUpdate;
     private Action? _updateMenuClick;
@@ -53,9 +52,9 @@ public partial class MainWindow : Window
         _startupRequests = startupRequests ?? Array.Empty<CameraControlRequest>();
         _startInTray = startInTray;
         _trayIcon = CreateTrayIcon();
-        _steamAccountTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        _steamAccountTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         _steamAccountTimer.Tick += (_, _) => CheckForSteamAccountChange();
-        _updateTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
         _updateTimer.Tick += async (_, _) =>
         {
             // The first tick fires 15 seconds after load so an update check runs soon after start;
@@ -116,12 +115,12 @@ public partial class MainWindow : Window
     private NotifyIcon CreateTrayIcon()
     {
         var menu = new ContextMenuStrip();
-        menu.Items.Add(new System.Windows.Forms.ToolStripMenuItem("Praxis Camera " + UpdateService.CurrentVersionText) { Enabled = false });
+        menu.Items.Add(new ToolStripMenuItem("Praxis Camera " + UpdateService.CurrentVersionText) { Enabled = false });
         menu.Items.Add(_updateMenuItem);
-        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Open Praxis Camera", null, (_, _) => ShowFromTray());
         menu.Items.Add("Stop camera", null, (_, _) => Dispatcher.Invoke(StopCameraByUser));
-        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitApplication());
         var executablePath = Environment.ProcessPath;
         var executableIcon = executablePath is null ? null : System.Drawing.Icon.ExtractAssociatedIcon(executablePath);
@@ -499,7 +498,7 @@ public partial class MainWindow : Window
         // An unknown quality tag leaves the current selection unchanged.
         if (request.Quality is not null)
         {
-            var item = QualityComboBox.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            var item = QualityComboBox.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(candidate => candidate.Tag?.ToString() == request.Quality);
             if (item is not null)
                 QualityComboBox.SelectedItem = item;
@@ -561,7 +560,7 @@ public partial class MainWindow : Window
             _statusMessage);
     }
 
-    private string SelectedQuality() => (QualityComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "720p30";
+    private string SelectedQuality() => (QualityComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "720p30";
 
     private static string ParseSessionCode(string value)
     {
