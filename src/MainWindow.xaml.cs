@@ -229,8 +229,7 @@ public partial class MainWindow : Window
                 SendCommand(new { type = "enumerate-cameras" });
                 break;
             case "cameras":
-                var devicesValue = document.RootElement.GetProperty("devices");
-                var devices = devicesValue
+                var devices = document.RootElement.GetProperty("devices")
                     .EnumerateArray()
                     .Select(device => new CameraDevice(
                         device.GetProperty("deviceId").GetString() ?? "",
